@@ -66,7 +66,9 @@ namespace brarovio
                     if (!Directory.Exists(userDataFolder))
                         Directory.CreateDirectory(userDataFolder);
 
-                    await Dispatcher.InvokeAsync(async () => {
+                    // WebView2 creates its controller only once the window has a handle
+                    this.Show();
+                    await await Dispatcher.InvokeAsync(async () => {
                         var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
                         await this.webView.EnsureCoreWebView2Async(env);
                         this.webView.Source = new Uri(_serverUrl);
