@@ -35,8 +35,8 @@ namespace brarovio
                 UpdateStatus("Checking backend services...");
 
                 // Get the directory where this executable is running
-                var exePath = AppContext.BaseDirectory;
-                var fullBackendPath = Path.Combine(exePath, BackendPath);
+                var exeDirectory = AppContext.BaseDirectory;
+                var fullBackendPath = Path.Combine(exeDirectory, BackendPath);
 
                 if (!File.Exists(fullBackendPath))
                 {
