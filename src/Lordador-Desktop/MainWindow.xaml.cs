@@ -69,7 +69,7 @@ namespace brarovio
                     // WebView2 creates its controller only once the window has a handle
                     this.Show();
                     await await Dispatcher.InvokeAsync(async () => {
-                        var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
+                        var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
                         await this.webView.EnsureCoreWebView2Async(env);
                         this.webView.Source = new Uri(_serverUrl);
                     });
@@ -96,9 +96,9 @@ namespace brarovio
                 webView.Visibility = Visibility.Visible;
 
                 // Switch to normal shutdown mode so the app closes with the main window
-                System.Windows.Application.Current.Dispatcher.Invoke(() => {
-                    System.Windows.Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
-                    System.Windows.Application.Current.MainWindow = this;
+                Application.Current.Dispatcher.Invoke(() => {
+                    Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                    Application.Current.MainWindow = this;
                 });
             }
             catch (Exception ex)
